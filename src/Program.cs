@@ -6,7 +6,6 @@ using System.IO;
 using System.Configuration;
 using Newtonsoft.Json.Linq;
 using SuperSocket.SocketBase;
-using SuperSocket.SocketBase.Protocol;
 using SuperWebSocket;
 using ObviVo.Utilities;
 using System.Diagnostics;
@@ -14,8 +13,7 @@ using ObviVo.Objects;
 using SuperSocket.SocketEngine;
 using SuperSocket.SocketEngine.Configuration;
 using System.Security.Cryptography.X509Certificates;
-using IXRERIO.ESB.Common.WebSocketAdminConfiguration;
-using IXRERIO.ESB.AdminClient;
+using Aspen.aspenONE.ESB.AdminClient;
 using log4net;
 using ObviVo.WebSocket;
 using SuperSocket.Common;
@@ -70,6 +68,7 @@ namespace ObviVo
             timer5.Enabled = true;  // enable the timer.
 
             AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
+            Console.CancelKeyPress += (sender, e) => Environment.Exit(0);  // under Mono, Ctrl+C alone does not raise ProcessExit
 
             LogUtil.Setup();
             StartSuperWebSocketByConfig();

@@ -1,4 +1,4 @@
-using Aspen.aspenONE.Admin.Message;
+using Aspen.ixreRio.Admin.Message;
 using ObviVo.Utilities;
 using System;
 using System.Collections.Generic;
@@ -306,11 +306,11 @@ namespace ObviVo.Admin
                             break;
 
                         case "AT_0":
-                            ESBPassword = Aspen.aspenONE.ESBCommon.SimpleCoder.decode(ESBPassword, 4, 6);
+                            ESBPassword = Aspen.ixreRio.ESBCommon.SimpleCoder.decode(ESBPassword, 4, 6);
                             break;
 
                         case "AT_1":
-                            ESBPassword = Aspen.aspenONE.ESBCommon.SimpleExpanderCoder.decode(ESBPassword);
+                            ESBPassword = Aspen.ixreRio.ESBCommon.SimpleExpanderCoder.decode(ESBPassword);
                             break;
 
                         default:
@@ -338,9 +338,9 @@ namespace ObviVo.Admin
             if (string.IsNullOrEmpty(ResponseResult) == false)
             {
                 // This is plain text search, not JSON parsing. It takes the first
-                // "disk_free_limit" value up to the next comma, then searches for "disk_free"
-                // after that point. Any missing key or comma throws, and the catch marks the
-                // response unusable.
+                // "disk_free_limit" value up to the next comma, then searches for the quoted key
+                // "disk_free" (not disk_free_alarm) after that point. Any missing key or comma
+                // throws, and the catch marks the response unusable.
                 try
                 {
                     //retrieve diskFreeLimit
@@ -349,7 +349,7 @@ namespace ObviVo.Admin
                     diskFreeLimit = tempstring.Substring(1, tempstring.IndexOf(",") - 1);
                     Logger.WriteString(appId, "diskFreeLimit =" + diskFreeLimit, false);
                     //retrieve diskFreeSpace
-                    tempstring = tempstring.Substring(tempstring.IndexOf("disk_free"));
+                    tempstring = tempstring.Substring(tempstring.IndexOf("\"disk_free\""));
                     tempstring = tempstring.Substring(tempstring.IndexOf(":"));
 
                     diskFreeSpace = tempstring.Substring(1, tempstring.IndexOf(",") - 1);

@@ -3,7 +3,7 @@ using ObviVo.Utilities;
 using System;
 using static ObviVo.Utilities.Utility;
 using System.Xml;
-using Aspen.aspenONE.Message;
+using Aspen.ixreRio.Message;
 
 namespace ObviVo.ESB
 {
@@ -132,6 +132,14 @@ namespace ObviVo.ESB
                             channelID,
                             ClientSessionID,
                             TerminationType.serverShutdown);
+
+                        break;
+
+                    case RequestType.ADAPTER_NO_USER:
+                        message = worker.messageUtility.createUserSessionTerminatedMessage(
+                            channelID,
+                            ClientSessionID,
+                            TerminationType.adapterNoUser);
 
                         break;
 

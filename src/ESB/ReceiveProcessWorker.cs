@@ -1,6 +1,6 @@
 using ObviVo.Utilities;
 using ObviVo.Objects;
-using Aspen.aspenONE.Message;
+using Aspen.ixreRio.Message;
 using System;
 using System.Collections.Concurrent;
 using System.Threading;

@@ -1,4 +1,4 @@
-using Aspen.aspenONE.Message;
+using Aspen.ixreRio.Message;
 
 namespace ObviVo.Objects
 {

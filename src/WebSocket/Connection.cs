@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using SuperSocket.SocketBase;
-using SuperSocket.SocketBase.Protocol;
 using SuperWebSocket;
 using ObviVo.Utilities;
 using System.Configuration;
 using ObviVo.Objects;
 using System.IO;
-using IXRERIO.ESB.Common;
+using Aspen.ixreRio.ESBCommon;
 using ObviVo.Entities;
 
 namespace ObviVo.WebSocket

@@ -204,7 +204,8 @@ namespace ObviVo.WebSocket
                             DateTime = connInfo.DateTime
                         };
 
-                        return SaveConnection(info);
+                        // The same app session on another socket takes its connection over.
+                        return string.IsNullOrEmpty(FindConnectionKeyByAppSessionID(request.SessionID)) ? SaveConnection(info) : ChangeConnection(info);
                     }
                     else
                     {

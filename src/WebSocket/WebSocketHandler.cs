@@ -1,8 +1,5 @@
-using ObviVo.Controllers;
 using ObviVo.ESB;
-using ObviVo.FactoryClasses;
 using ObviVo.Utilities;
-using obviVoFactoryInterface;
 using log4net;
 using SuperSocket.Common;
 using SuperSocket.SocketBase;
