@@ -42,6 +42,11 @@ namespace ObviVo.Tests
             get { return (WebSocketServer)SocketServerManager.GetServerByName("SuperWebSocket"); }
         }
 
+        public static ObviVo.Admin.AdminData AdminData
+        {
+            get { return (ObviVo.Admin.AdminData)typeof(Utility).GetField("adminData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
+        }
+
         public static WebSocketHandler Handler
         {
             get { return (WebSocketHandler)typeof(Program).GetField("webSocketHandler", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null); }
@@ -71,9 +76,8 @@ namespace ObviVo.Tests
             Utility.TerminateESBClient();
             SocketServerManager.Stop();
             // the admin client's broker connection, which nothing in the program closes
-            var adminData = (ObviVo.Admin.AdminData)typeof(Utility).GetField("adminData", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             ((IConnection)typeof(Aspen.aspenONE.ESB.AdminClient.aspenONEAdminClient).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance)
-                .GetValue(adminData.AdminClient)).Close();
+                .GetValue(AdminData.AdminClient)).Close();
         }
     }
 
@@ -119,6 +123,22 @@ namespace ObviVo.Tests
         protected static Connection Admit(Client client, string user)
         {
             return Admit(client, user, out _);
+        }
+
+        protected static void Eventually(Func<bool> condition)
+        {
+            DateTime end = DateTime.Now.AddSeconds(8);
+            while (!condition())
+            {
+                Assert.True(DateTime.Now < end, "the condition never held");
+                System.Threading.Thread.Sleep(50);
+            }
+        }
+
+        protected static string OpenChannel(Client client)
+        {
+            client.Send(new { Command = "OpenChannel" });
+            return (string)client.Expect("OpenChannel")["ChannelID"];
         }
 
         protected static string Log(string name)
@@ -269,13 +289,13 @@ namespace ObviVo.Tests
             channel.BasicConsume(queue, true, consumer);
         }
 
-        /// <summary>The next message of type T, and its properties.</summary>
-        public T Next<T>(out IBasicProperties properties, int milliseconds = 8000) where T : AspenMessage
+        /// <summary>The next message of type T (that matches, where given), and its properties.</summary>
+        public T Next<T>(out IBasicProperties properties, Func<T, bool> match = null) where T : AspenMessage
         {
-            DateTime end = DateTime.Now.AddMilliseconds(milliseconds);
+            DateTime end = DateTime.Now.AddSeconds(8);
             while (received.TryTake(out BasicDeliverEventArgs e, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
             {
-                if (messageUtility.decode(Encoding.UTF8.GetString(e.Body.ToArray())) is T message)
+                if (messageUtility.decode(Encoding.UTF8.GetString(e.Body.ToArray())) is T message && (match == null || match(message)))
                 {
                     properties = e.BasicProperties;
                     return message;
@@ -284,9 +304,21 @@ namespace ObviVo.Tests
             throw new Xunit.Sdk.XunitException("no " + typeof(T).Name + " came");
         }
 
-        public T Next<T>() where T : AspenMessage
+        public T Next<T>(Func<T, bool> match = null) where T : AspenMessage
         {
-            return Next<T>(out _);
+            return Next<T>(out _, match);
+        }
+
+        /// <summary>The lookup service's answer naming services as (name, exchange, route).</summary>
+        public static ApplicationRegistrationResponseMessage Services(params string[] nameExchangeRoute)
+        {
+            return new ApplicationRegistrationResponseMessage
+            {
+                LookupResult = Enumerable.Range(0, nameExchangeRoute.Length / 3).Select(i => new LookupResult
+                {
+                    name = nameExchangeRoute[3 * i], exchange = nameExchangeRoute[3 * i + 1], route = nameExchangeRoute[3 * i + 2]
+                }).ToArray()
+            };
         }
 
         /// <summary>The service's reply, to the program's Queue.</summary>
@@ -296,6 +328,19 @@ namespace ObviVo.Tests
             properties.CorrelationId = correlationID;
             channel.BasicPublish("", ConfigurationManager.AppSettings["Queue"], properties,
                 Encoding.UTF8.GetBytes(messageUtility.encode(messageUtility.Stamp(message, type))));
+        }
+
+        /// <summary>An agent's report, to the admin client's queue.</summary>
+        public void Publish(Aspen.ixreRio.Admin.Message.AgentReport report)
+        {
+            var utility = new Aspen.ixreRio.Admin.Message.MessageUtility("agent-1");
+            channel.BasicPublish("", ConfigurationManager.AppSettings["clientroute"], null,
+                Encoding.UTF8.GetBytes(utility.encode(utility.Stamp(report, Aspen.ixreRio.Admin.Message.MessageType.AgentReport))));
+        }
+
+        public uint Consumers(string queue)
+        {
+            return channel.QueueDeclarePassive(queue).ConsumerCount;
         }
 
         public void Dispose()
