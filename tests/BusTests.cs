@@ -2,8 +2,6 @@ using System;
 using System.Configuration;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Threading;
 using Aspen.ixreRio.Message;
 using ObviVo.WebSocket;
 using RabbitMQ.Client;
@@ -128,30 +126,11 @@ namespace ObviVo.Tests
             Db.AddUser("admins@example.com", true, null, group: true);
             Db.AddUser("CORP\\dan", false, "dan@example.com");
             string appSessionID = Db.NewSession("CORP\\dan", out Guid sessionID, denied: true);
-            using (var web = new HttpListener())
+            using (Serve("http://localhost:80/ixreRioCore/", logo))
             using (var lookup = new Bus("test.lookup", "lookup.route"))
             using (var mail = new Bus("test.mail", "mail.route"))
             using (var client = new Client())
             {
-                web.Prefixes.Add("http://localhost:80/ixreRioCore/");
-                web.Start();
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            HttpListenerContext context = web.GetContext();
-                            context.Response.OutputStream.Write(logo, 0, logo.Length);
-                            context.Response.Close();
-                        }
-                    }
-                    catch (HttpListenerException)
-                    {
-                        // the listener was closed
-                    }
-                }) { IsBackground = true }.Start();
-
                 client.Send(new { Command = "EmailAdmin", AnySessionID = appSessionID, Exchange = "test.lookup", Route = "lookup.route" });
                 lookup.Next<LookupMessage>(out IBasicProperties properties);
                 lookup.Reply(properties.CorrelationId, Bus.Services("MailService", "test.mail", "mail.route"), MessageType.applicationRegistrationResponse);

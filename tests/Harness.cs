@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
@@ -139,6 +140,31 @@ namespace ObviVo.Tests
         {
             client.Send(new { Command = "OpenChannel" });
             return (string)client.Expect("OpenChannel")["ChannelID"];
+        }
+
+        /// <summary>A web server on this machine answering every request with body.</summary>
+        public static HttpListener Serve(string prefix, byte[] body)
+        {
+            var web = new HttpListener();
+            web.Prefixes.Add(prefix);
+            web.Start();
+            new System.Threading.Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        HttpListenerContext context = web.GetContext();
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                }
+                catch (HttpListenerException)
+                {
+                    // the listener was closed
+                }
+            }) { IsBackground = true }.Start();
+            return web;
         }
 
         protected static string Log(string name)
