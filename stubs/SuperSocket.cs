@@ -131,7 +131,7 @@ namespace SuperWebSocket
         {
             Name = name;
             server = new WebSocketSharp.Server.WebSocketServer(ip == "Any" ? IPAddress.Any : IPAddress.Parse(ip), port);
-            server.AddWebSocketService<WebSocketSession>("/sample", () => new WebSocketSession(this));
+            server.AddWebSocketService<WebSocketSession>("/sample", session => session.server = this);
         }
 
         internal void Start()
@@ -164,13 +164,8 @@ namespace SuperWebSocket
 
     public class WebSocketSession : WebSocketBehavior
     {
-        private readonly WebSocketServer server;
+        internal WebSocketServer server;
         private bool closedByServer;
-
-        internal WebSocketSession(WebSocketServer server)
-        {
-            this.server = server;
-        }
 
         /// <summary>Unique for each socket.</summary>
         public string IdentityKey
