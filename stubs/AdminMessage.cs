@@ -9,7 +9,7 @@ namespace Aspen.ixreRio.Admin.Message
 {
     public enum MessageType { RegistrationMessage, ServiceStatusMessage, AgentReport }
 
-    public enum HealthCode { Unknown, Good, Warning, Error }
+    public enum HealthCode { Unknown, Good }
 
     public enum ResourceAllocationStatus { Free, Bound }
 

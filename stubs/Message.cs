@@ -20,20 +20,19 @@ namespace Aspen.ixreRio.Message
         userSessionTerminated
     }
 
-    public enum LookupType { sessions, services }
+    public enum LookupType { sessions }
 
-    public enum RegistrationType { register, unregister }
+    public enum RegistrationType { unregister }
 
     public enum TerminationType { logout, browserClosed, browserDisconnected, clientTimeout, serverShutdown, adapterNoUser }
 
-    public enum GetSharedDataStatusIndicator { Successful, NotFound, Failed }
+    public enum GetSharedDataStatusIndicator { Successful, Failed }
 
     [XmlType(Namespace = MessageUtility.Ns)]
     public class Metadata
     {
         public string MessageType { get; set; }
         public string ParentID { get; set; }
-        public string MessageID { get; set; }
 
         [XmlAnyElement]
         public XmlElement[] Any { get; set; }
@@ -180,10 +179,10 @@ namespace Aspen.ixreRio.Message
                 type => classes[(MessageType)Enum.Parse(typeof(MessageType), type)]);
         }
 
-        /// <summary>Sets the metadata of a new message: its type, this utility's parent ID and a new message ID.</summary>
+        /// <summary>Sets the metadata of a new message: its type and this utility's parent ID.</summary>
         public T Stamp<T>(T message, MessageType type) where T : AspenMessage
         {
-            message.Metadata = new Metadata { MessageType = type.ToString(), ParentID = parentID, MessageID = Guid.NewGuid().ToString() };
+            message.Metadata = new Metadata { MessageType = type.ToString(), ParentID = parentID };
             return message;
         }
 
