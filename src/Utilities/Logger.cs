@@ -10,10 +10,10 @@ namespace ObviVo.Utilities
     public static class Logger
     {
         private static readonly object fileLock = new object();
+        private static readonly string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
 
         public static void WriteString(string name, string message, bool isError = false)
         {
-            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs");
             string line = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + (isError ? " ERROR " : " ") + message + Environment.NewLine;
             lock (fileLock)
             {

@@ -33,12 +33,17 @@ namespace ObviVo.Utilities
 
             public static void DeleteUserFromDB(ConnectionBase connection)
             {
-                Execute("DELETE FROM Sessions WHERE ID = @id", "@id", connection.SessionID.ToString());
+                DeleteSession(connection.SessionID);
             }
 
             public static void DeleteUserFromDBBySession(Session session)
             {
-                Execute("DELETE FROM Sessions WHERE ID = @id", "@id", session.ID.ToString());
+                DeleteSession(session.ID);
+            }
+
+            private static void DeleteSession(Guid id)
+            {
+                Execute("DELETE FROM Sessions WHERE ID = @id", "@id", id.ToString());
             }
 
             public static void UpdateClientIPAddress(ConnectionBase connection)
