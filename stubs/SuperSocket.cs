@@ -132,6 +132,7 @@ namespace SuperWebSocket
             Name = name;
             server = new WebSocketSharp.Server.WebSocketServer(ip == "Any" ? IPAddress.Any : IPAddress.Parse(ip), port);
             server.AddWebSocketService<WebSocketSession>("/sample", session => session.server = this);
+            server.Log.Output = (data, file) => log4net.LogManager.GetLogger(typeof(WebSocketServer)).Info(data);
         }
 
         internal void Start()

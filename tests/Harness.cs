@@ -301,7 +301,7 @@ namespace ObviVo.Tests
         private static readonly MessageUtility messageUtility = new MessageUtility("Tests");
         private readonly IConnection connection;
         private readonly IModel channel;
-        private readonly BlockingCollection<BasicDeliverEventArgs> received = new BlockingCollection<BasicDeliverEventArgs>();
+        private readonly BlockingCollection<Tuple<byte[], IBasicProperties>> received = new BlockingCollection<Tuple<byte[], IBasicProperties>>();
 
         public Bus(string exchange, string route)
         {
@@ -311,7 +311,8 @@ namespace ObviVo.Tests
             string queue = channel.QueueDeclare().QueueName;
             channel.QueueBind(queue, exchange, route);
             var consumer = new EventingBasicConsumer(channel);
-            consumer.Received += (s, e) => received.Add(e);
+            // the body's memory is the client's only while the handler runs
+            consumer.Received += (s, e) => received.Add(Tuple.Create(e.Body.ToArray(), e.BasicProperties));
             channel.BasicConsume(queue, true, consumer);
         }
 
@@ -319,11 +320,11 @@ namespace ObviVo.Tests
         public T Next<T>(out IBasicProperties properties, Func<T, bool> match = null) where T : AspenMessage
         {
             DateTime end = DateTime.Now.AddSeconds(8);
-            while (received.TryTake(out BasicDeliverEventArgs e, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
+            while (received.TryTake(out Tuple<byte[], IBasicProperties> e, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds)))
             {
-                if (messageUtility.decode(Encoding.UTF8.GetString(e.Body.ToArray())) is T message && (match == null || match(message)))
+                if (messageUtility.decode(Encoding.UTF8.GetString(e.Item1)) is T message && (match == null || match(message)))
                 {
-                    properties = e.BasicProperties;
+                    properties = e.Item2;
                     return message;
                 }
             }
