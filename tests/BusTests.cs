@@ -90,7 +90,8 @@ namespace ObviVo.Tests
         [Fact]
         public void LoadFileSendsLocalAndSharedFilesAsBase64()
         {
-            string file = Path.GetTempFileName();
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["FileFolder"]);
+            string file = Path.Combine(Directory.CreateDirectory(folder).FullName, "model.bin");
             File.WriteAllBytes(file, new byte[] { 1, 2, 3 });
             using (var lookup = new Bus("test.lookup", "lookup.route"))
             using (var share = new Bus("test.share", "share.route"))
@@ -99,6 +100,9 @@ namespace ObviVo.Tests
                 Admit(client, "CORP\\ann");
                 client.Send(new { Command = "LoadFile", Message = file });
                 Assert.Equal("AQID", client.Expect("LoadFile")["Message"]);
+                // a file outside the folder is not served
+                client.Send(new { Command = "LoadFile", Message = Path.Combine(folder, "..", "ObviVo.db") });
+                Assert.True(client.Quiet());
                 client.Send(new { Command = "LoadFile", Message = "/no/such/file" });
                 Assert.Equal("Error", client.Expect("LoadFile")["Message"]);
 

@@ -76,7 +76,12 @@ namespace ObviVo.Tests
             Handler.Dispose();
             Utility.TerminateESBClient();
             SocketServerManager.Stop();
-            // the admin client's broker connection, which nothing in the program closes
+            CloseAdminClient();
+        }
+
+        /// <summary>The admin client's broker connection, which nothing in the program closes.</summary>
+        public static void CloseAdminClient()
+        {
             ((IConnection)typeof(Aspen.aspenONE.ESB.AdminClient.aspenONEAdminClient).GetField("connection", BindingFlags.NonPublic | BindingFlags.Instance)
                 .GetValue(AdminData.AdminClient)).Close();
         }

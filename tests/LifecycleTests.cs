@@ -21,23 +21,30 @@ namespace ObviVo.Tests
             string queue = ConfigurationManager.AppSettings["Queue"];
             using (var sessionEnd = new Bus(Bus.SessionEndExchange, Bus.SessionEndRoute))
             using (var client = new Client())
+            using (var other = new Client())
             {
                 Assert.Equal(1u, sessionEnd.Consumers(queue));
                 Connection connection = Admit(client, "CORP\\ann", out Guid sessionID);
+                Connection kept = Admit(other, "CORP\\kept");
+                // one user's logout fails: its row cannot be deleted
+                Db.Execute("CREATE TRIGGER KeepRow BEFORE DELETE ON Sessions WHEN old.UserName = 'CORP\\kept' BEGIN SELECT RAISE(ABORT, 'row kept'); END");
                 try
                 {
                     // what Ctrl+C leads to (Environment.Exit raises ProcessExit)
                     ServerFixture.Program("CurrentDomain_ProcessExit", null, EventArgs.Empty);
                     client.Expect("ServerStop", "ServerStop");
+                    other.Expect("ServerStop", "ServerStop");
                     Assert.Equal(TerminationType.serverShutdown,
                         sessionEnd.Next<UserSessionTerminatedMessage>(m => m.AppSessionID == connection.AppSessionID).TerminationType);
                     Assert.False(Db.SessionExists(sessionID));
                     Assert.True(client.Closed.Wait(5000));
                     Assert.Equal(0u, sessionEnd.Consumers(queue));
                     Assert.Contains("App Exit", Log("WebSocketAppLog"));
+                    Assert.Contains("row kept", Log(kept.AppSessionID));
                 }
                 finally
                 {
+                    Db.Execute("DROP TRIGGER KeepRow");
                     SocketServerManager.Start();
                     ServerFixture.Handler.InitESBClient();
                 }
@@ -67,9 +74,16 @@ namespace ObviVo.Tests
             using (var client = new Client())
             {
                 Connection connection = Admit(client, "CORP\\boss");
+                // an admin client that failed to start is started again when the page is opened
+                ServerFixture.CloseAdminClient();
+                ServerFixture.AdminData.AdminClient = null;
                 agent.Publish(new AgentReport
                 {
-                    ServiceStatus = new[] { new ServiceStatus { Sessions = new[] { new ServiceSession { SessionKey = connection.AppSessionID, ChannelID = "c", BindingID = new[] { "b1" } } } } },
+                    ServiceStatus = new[] { new ServiceStatus { Sessions = new[]
+                    {
+                        new ServiceSession { SessionKey = connection.AppSessionID, ChannelID = "c0", BindingID = new[] { "b0" } },
+                        new ServiceSession { SessionKey = connection.AppSessionID, ChannelID = "c", BindingID = new[] { "b1" } }
+                    } } },
                     ResourceStatus = new[]
                     {
                         new ResourceStatus { resourceID = "agent-1:AP1", ResourceType = "ASPEN_PLUS", bound = "b1", resourceTarget = "model.bkp",
@@ -77,6 +91,8 @@ namespace ObviVo.Tests
                         new ResourceStatus { resourceID = "agent-1:HY1", ResourceType = "HYSYS", host = "host1", uptime = "10" }
                     }
                 });
+                client.Send(new { Command = "GetAdminPageInfo" });
+                client.Expect("GetAdminPageInfo");
                 Eventually(() => ServerFixture.AdminData.AdminClient.AgentActive);
 
                 client.Send(new { Command = "GetAdminPageInfo" });

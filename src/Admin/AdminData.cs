@@ -39,7 +39,7 @@ namespace ObviVo.Admin
 
         /// <summary>
         /// Builds the admin client only once; a second call only logs. If initialize throws,
-        /// AdminClient stays set but uninitialized, and later calls will not retry.
+        /// AdminClient is left null, so the next call tries again.
         /// </summary>
         public void startAdmin()
         {
@@ -75,6 +75,7 @@ namespace ObviVo.Admin
                 {
                     Logger.WriteString("WebSocketAppLog", "Initialize admin client exception on error messageg:" +
                         ex.Message, true);
+                    AdminClient = null;
                     return;
                 }
                 Logger.WriteString("WebSocketAppLog", "Initialize admin client successfully", false);
@@ -128,17 +129,15 @@ namespace ObviVo.Admin
                                 }
                                 foreach (ServiceSession serviceSession in serviceStatu.Sessions)
                                 {
-                                    // Only sessions with a non-empty first BindingID are recorded.
-                                    // Dictionary.Add throws on a duplicate SessionKey, and the
-                                    // catch below then drops the remaining sessions of that
-                                    // report.
+                                    // Only sessions with a non-empty first BindingID are recorded;
+                                    // of one SessionKey's sessions, the last is kept.
                                     if (null != serviceSession && null != serviceSession.BindingID && serviceSession.BindingID.Length > 0 &&  string.IsNullOrEmpty(serviceSession.BindingID[0]) == false)
                                     {
                                         AdminSessionInfo info1 = new AdminSessionInfo();
                                         info1.ChannelID = serviceSession.ChannelID;
                                         info1.SessionKey = serviceSession.SessionKey;
                                         info1.BindingID = serviceSession.BindingID[0]; //only have one item;
-                                        adminSessionInfos.Add(info1.SessionKey, info1);
+                                        adminSessionInfos[info1.SessionKey] = info1;
                                         Logger.WriteString(appId, "Found bound info in ServiceSession with info detail---ChannelID:" + info1.ChannelID + " SessionKey:" + info1.SessionKey + " BindingID:" + info1.BindingID, false);
                                     }
                                 }
@@ -416,8 +415,8 @@ namespace ObviVo.Admin
                 string aspenONEpath = GetAspenONEPath(id);
                 configpath = Path.Combine(aspenONEpath, @"rabbitmq.config");
 
-                StreamReader reader = new StreamReader(configpath);
-                path = reader.ReadToEnd();
+                using (StreamReader reader = new StreamReader(configpath))
+                    path = reader.ReadToEnd();
                 if (!string.IsNullOrEmpty(path))
                 {
                     // The offset 16 is the length of "disk_free_limit,". If that key is missing,

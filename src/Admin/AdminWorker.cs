@@ -59,17 +59,21 @@ namespace ObviVo.Admin
 
         internal void shutdown()
         {
-            this.running = false;
-            if (this.pipeServer != null)
+            // Under the agent lock, so the listener callback cannot make a new pipe after this.
+            lock (this.agentLock)
             {
-                if (this.pipeServer.IsConnected)
+                this.running = false;
+                if (this.pipeServer != null)
                 {
-                    this.pipeServer.Disconnect();
+                    if (this.pipeServer.IsConnected)
+                    {
+                        this.pipeServer.Disconnect();
+                    }
+                    this.pipeServer.Close();
+                    this.pipeServer = null;
                 }
-                this.pipeServer.Close();
-                this.pipeServer = null;
+                this.registeredAgents = null;
             }
-            this.registeredAgents = null;
         }
 
         internal void sendStatusToAgent(string messageString)
@@ -206,22 +210,41 @@ namespace ObviVo.Admin
                         pipeServer = null;
                     }
 
-                    // start over.
-                    pipeServer = new NamedPipeServerStream(pipeName,
-                       PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
-                    pipeServer.ReadMode = PipeTransmissionMode.Message;
-                    pipeServer.BeginWaitForConnection(new AsyncCallback(listenForAgent), pipeServer);
+                    // start over, unless shutdown has run meanwhile.
+                    lock (this.agentLock)
+                    {
+                        if (this.running)
+                        {
+                            pipeServer = new NamedPipeServerStream(pipeName,
+                               PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+                            pipeServer.ReadMode = PipeTransmissionMode.Message;
+                            pipeServer.BeginWaitForConnection(new AsyncCallback(listenForAgent), pipeServer);
+                        }
+                    }
                 }
             }
             catch (Exception e)
             {
                 logger.Warn("Failed to start listener for agent connections at: " + pipeName + ".", e);
+                // A failed wait or reset closes this pipe and listens again, so agents can still
+                // register.
+                lock (this.agentLock)
+                {
+                    if (this.running)
+                    {
+                        if (this.pipeServer != null)
+                        {
+                            this.pipeServer.Close();
+                        }
+                        this.startAgentListener();
+                    }
+                }
             }
         }
 
         /// <summary>
-        /// Reads one whole pipe message in 256-byte chunks, looping while a chunk fills the buffer
-        /// or the message is incomplete.
+        /// Reads one whole pipe message in 256-byte chunks, looping while the message is
+        /// incomplete.
         /// </summary>
         private string readMessage(PipeStream pipeServer)
         {
@@ -247,7 +270,7 @@ namespace ObviVo.Admin
                     messageString.Append(chars, 0, charLen);
                 }
             }
-            while (read == BUFFER_SIZE || (read > 0 && !pipeServer.IsMessageComplete));
+            while (read > 0 && !pipeServer.IsMessageComplete);
 
             d.Reset();
 

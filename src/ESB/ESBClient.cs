@@ -33,8 +33,8 @@ namespace ObviVo.ESB
 
         /// <summary>
         /// Builds a bus message for the request type and queues it. Unknown types queue nothing.
-        /// Every exception is swallowed, including a null mailMessage for MAIL, so a failure here
-        /// leaves no trace.
+        /// A failure, such as a null mailMessage for MAIL, is logged against the session; it is not
+        /// thrown, so a logout that sends a session end still checks licences in and deletes the row.
         /// </summary>
         public void AddRequest(string ClientSessionID, RequestType type, string connectionkey, 
             string channelID, string exchange, string route, string xmlMessage, string userName, MailMessage mailMessage = null, string origin ="")
@@ -155,9 +155,9 @@ namespace ObviVo.ESB
                     worker.requestWorker.addWork(item);
                 }
             }
-            catch
+            catch (Exception ex)
             {
-                
+                Logger.WriteString(ClientSessionID, "Exception on AddRequest with type:" + type + " and error message:" + ex.Message, true);
             }
         } 
 

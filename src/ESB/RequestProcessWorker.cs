@@ -54,8 +54,9 @@ namespace ObviVo.ESB
         {
             logger.Debug("Closing the RequestProcessWorker worker.");
 
-            // The worker leaves its loop within about 100 ms, the TryTake timeout, then Join
-            // returns; items still queued are dropped.
+            // The worker publishes the items still queued, such as the session ends sent at
+            // server stop, then leaves its loop within about 100 ms, the TryTake timeout, and
+            // Join returns.
             this.workerRunning = false;
 
             if (workerThread != null)
@@ -77,7 +78,7 @@ namespace ObviVo.ESB
             // Set first thing on the worker thread; startup polls this flag every 100 ms.
             this.readyForWork = true;
 
-            while (workerRunning)
+            while (workerRunning || this.work.Count > 0)
             {
                 try
                 {

@@ -137,8 +137,9 @@ namespace ObviVo.Utilities
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.WriteString(appSessionID, "Exception on GetDenialUserID with error message:" + ex.Message, true);
             }
             Logger.WriteString(appSessionID, "Denial User Info message(" +
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ")"
@@ -292,6 +293,10 @@ namespace ObviVo.Utilities
         {
             try
             {
+                if (statusTimer != null)
+                {
+                    statusTimer.Dispose();
+                }
                 if (adminWorker != null)
                 {
                     adminWorker.shutdown();
@@ -472,6 +477,8 @@ namespace ObviVo.Utilities
             Dictionary<string, AdminSessionInfo> allUserSessions = new Dictionary<string, AdminSessionInfo>();
             try
             {
+                // starts the admin client again if it failed before
+                adminData.startAdmin();
                 con.onAdminPage = true;
                 totalAdapterInfo = adminData.GetTotalAdapterInfo(con.AppSessionID);
                 resourceStatusInfo = adminData.GetResourceStatus(con.AppSessionID);
@@ -607,8 +614,9 @@ namespace ObviVo.Utilities
                 doc.LoadXml(item.Message);
                 message = JsonConvert.SerializeXmlNode(doc);
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.WriteString(ConnectionPool.GetAppSessionIDByKey(connectionID), "exception on HandleReceiveLookUpMessage with error message:" + ex.Message, true);
             }
 
             Connection clientCon;
@@ -647,9 +655,9 @@ namespace ObviVo.Utilities
                 ReleaseResources(removeSources);
                 RemoveHistoryRecords(removeSources);
             }
-            catch
+            catch (Exception ex)
             {
-                
+                Logger.WriteString("WebSocketAppLog", "exception on CheckUnReleaseResource with error message:" + ex.Message, true);
             }
         }
         public static void HandleReceiveESBMessage(ReceiveItem item)

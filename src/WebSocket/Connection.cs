@@ -213,10 +213,7 @@ namespace ObviVo.WebSocket
             messageObj.Command = message.Command;
             messageObj.Type = message.Type;
             messageObj.Message = message.Message;
-            if (!string.IsNullOrEmpty(message.ChannelID))
-            {
-                messageObj.ChannelID = message.ChannelID;
-            }
+            messageObj.ChannelID = message.ChannelID;
 
             if(!this.isDisconnect)
             {
@@ -266,8 +263,9 @@ namespace ObviVo.WebSocket
 
                 messageStore.Clear();
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                Logger.WriteString(AppSessionID, "Exception on send store response on new connection with message:" + e.Message, true);
             }
         }
 
@@ -329,9 +327,15 @@ namespace ObviVo.WebSocket
             }
         }
 
+        /// <summary>
+        /// A file on this machine is served only from inside the folder that the FileFolder
+        /// setting names beside the program; a name that is no file here goes on to the share
+        /// service or gets Error.
+        /// </summary>
         private bool CheckFileValid(string file)
         {
-            return true;
+            string folder = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["FileFolder"]));
+            return !File.Exists(file) || Path.GetFullPath(file).StartsWith(folder + Path.DirectorySeparatorChar, StringComparison.Ordinal);
         }
 
         private void LoadFile()
@@ -347,7 +351,7 @@ namespace ObviVo.WebSocket
             {
                 if (File.Exists(RequestMessage))
                 {
-                    using (FileStream fs = new FileStream(RequestMessage, FileMode.Open))
+                    using (FileStream fs = new FileStream(RequestMessage, FileMode.Open, FileAccess.Read))
                     {
                         using (BinaryReader br = new BinaryReader(fs))
                         {

@@ -35,12 +35,6 @@ namespace ObviVo.WebSocket
         public static ConcurrentDictionary<string, string> oldConnetionKeyOnBrowserReopen = new ConcurrentDictionary<string, string>();
 
         /// <summary>
-        /// One shared response object is mutated and sent for validation errors. Concurrent
-        /// requests on different sessions can overwrite each other's fields before serialization.
-        /// </summary>
-        private static ResponseMessage messageObj = new ResponseMessage();
-
-        /// <summary>
         /// on timer to check the connection
         /// </summary>
         public static void LoopConnectionOnTimer()
@@ -183,6 +177,8 @@ namespace ObviVo.WebSocket
             }
             else
             {
+                // Each request's validation error gets its own response object.
+                ResponseMessage messageObj = new ResponseMessage();
                 // The first request on a new socket must carry an application session ID. Without
                 // it the socket is closed after the error is sent.
                 if (!string.IsNullOrEmpty(request.SessionID))
@@ -311,11 +307,12 @@ namespace ObviVo.WebSocket
         /// </summary>
         public static void HandleWebsocketStop()
         {
-            try
+            // Each user is told the server is stopping before their licence is checked in and
+            // their DB row is deleted, so clients get the notice while state still exists.
+            foreach (KeyValuePair<string, Connection> item in connections)
             {
-                // Each user is told the server is stopping before their licence is checked in and
-                // their DB row is deleted, so clients get the notice while state still exists.
-                foreach (KeyValuePair<string, Connection> item in connections)
+                // One user's failure is logged and the others are still logged out.
+                try
                 {
                     item.Value.SendResponseToClient(new ResponseMessage() { Command = "ServerStop", Type = "ServerStop", Message = "ServerStop", ChannelID = string.Empty });
                     // Setting this flag before the end notification makes the notify path release
@@ -325,17 +322,14 @@ namespace ObviVo.WebSocket
                     Extention.License.CheckInUserLicense(item.Value);
                     Extention.Persistence.DeleteUserFromDB(item.Value);
                 }
-
-                // The ESB client is terminated only after every user has been logged out. An
-                // exception in the loop skips this step.
-                ObviVo.Utilities.Utility.TerminateESBClient();
-
-            }
-            catch
-            {
-
+                catch (Exception ex)
+                {
+                    Logger.WriteString(item.Value.AppSessionID, "exception on logout at server stop with error message:" + ex.Message, true);
+                }
             }
 
+            // The ESB client is terminated only after every user has been logged out.
+            ObviVo.Utilities.Utility.TerminateESBClient();
         }
 
         public static bool IsReopen(string oldkey)

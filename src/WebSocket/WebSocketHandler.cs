@@ -108,6 +108,7 @@ namespace ObviVo.WebSocket
             }
             catch (Exception ex)
             {
+                Logger.WriteString(ConnectionPool.GetAppSessionIDByKey(session.IdentityKey), "exception on session close with error message:" + ex.Message, true);
             }
 
         }
