@@ -38,34 +38,34 @@ namespace ObviVo
 
         private void execute(string[] args)
         {
-            System.Timers.Timer timer1 = new System.Timers.Timer();
-            timer1.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnAdminPageRefreshEvent);
-            timer1.Interval = 1000;
-            timer1.Enabled = true;
+            System.Timers.Timer adminPageTimer = new System.Timers.Timer();
+            adminPageTimer.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnAdminPageRefreshEvent);
+            adminPageTimer.Interval = 1000;
+            adminPageTimer.Enabled = true;
 
             if (!string.IsNullOrEmpty(ConfigurationManager.AppSettings["Timeout"]) && ConfigurationManager.AppSettings["Timeout"] != "0")
             {
-                System.Timers.Timer timer2 = new System.Timers.Timer();
-                timer2.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnTimeoutEvent);
-                timer2.Interval = 60000;
-                timer2.Enabled = true;
+                System.Timers.Timer idleTimer = new System.Timers.Timer();
+                idleTimer.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnTimeoutEvent);
+                idleTimer.Interval = 60000;
+                idleTimer.Enabled = true;
             }
 
 
-            System.Timers.Timer timer3 = new System.Timers.Timer();
-            timer3.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnLicenseCheckEvent);
-            timer3.Interval = 5 * 60 * 1000;
-            timer3.Enabled = true;
+            System.Timers.Timer licenseTimer = new System.Timers.Timer();
+            licenseTimer.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnLicenseCheckEvent);
+            licenseTimer.Interval = 5 * 60 * 1000;
+            licenseTimer.Enabled = true;
 
-            System.Timers.Timer timer4 = new System.Timers.Timer();
-            timer4.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnNoUserResourceCheckTimer);
-            timer4.Interval = 60000;
-            timer4.Enabled = true;  // enable the timer.
+            System.Timers.Timer noUserResourceTimer = new System.Timers.Timer();
+            noUserResourceTimer.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnNoUserResourceCheckTimer);
+            noUserResourceTimer.Interval = 60000;
+            noUserResourceTimer.Enabled = true;  // enable the timer.
 
-            System.Timers.Timer timer5 = new System.Timers.Timer();
-            timer5.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnUnRegisterUserCheckTimer);
-            timer5.Interval = 150000;  // 2.5 min
-            timer5.Enabled = true;  // enable the timer.
+            System.Timers.Timer unregisterUserTimer = new System.Timers.Timer();
+            unregisterUserTimer.Elapsed += new System.Timers.ElapsedEventHandler(webSocketHandler.OnUnRegisterUserCheckTimer);
+            unregisterUserTimer.Interval = 150000;  // 2.5 min
+            unregisterUserTimer.Enabled = true;  // enable the timer.
 
             AppDomain.CurrentDomain.ProcessExit += new EventHandler(CurrentDomain_ProcessExit);
             Console.CancelKeyPress += (sender, e) => Environment.Exit(0);  // under Mono, Ctrl+C alone does not raise ProcessExit
