@@ -74,7 +74,7 @@ namespace ObviVo.Tests
                 Assert.Same(connection, ConnectionPool.GetClientConnectionByConnectionKey(second.Session.IdentityKey));
                 Assert.Equal("127.0.0.1", Db.Scalar("SELECT IPAddress FROM Sessions"));
                 // closing the old browser does not log the user out
-                Eventually(() => !ConnectionPool.oldConnetionKeyOnBrowserReopen.ContainsKey(oldKey));
+                Eventually(() => !ConnectionPool.oldConnectionKeyOnBrowserReopen.ContainsKey(oldKey));
                 Assert.True(Db.SessionExists(sessionID));
                 Assert.False(connection.isDisconnect);
             }

@@ -25,7 +25,7 @@ namespace ObviVo.Entities
         public string UserID { get; set; }
         public Guid SessionGuid { get; set; }
         public int CoreLicenseNum { get; set; }
-        public int SimlationLicenseNum { get; set; }
+        public int SimulationLicenseNum { get; set; }
         public DateTime DateTime { get; set; }
     }
 }

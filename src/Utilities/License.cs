@@ -44,7 +44,7 @@ namespace ObviVo.Utilities
                     return false;
                 }
                 info.CoreLicenseNum = core;
-                info.SimlationLicenseNum = simulation;
+                info.SimulationLicenseNum = simulation;
                 return true;
             }
 

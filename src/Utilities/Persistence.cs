@@ -104,7 +104,7 @@ namespace ObviVo.Utilities
         /// </summary>
         public static class WebSocketAuthorization
         {
-            public static bool CheckUserINAdminRole(ConnectionBase connection)
+            public static bool CheckUserInAdminRole(ConnectionBase connection)
             {
                 return Query("SELECT IsAdmin FROM Users WHERE Account = @account", r => Convert.ToInt32(r["IsAdmin"]) == 1,
                     "@account", connection.UserID).FirstOrDefault();

@@ -206,7 +206,7 @@ namespace ObviVo.Utilities
                 Logger.WriteString(clientConnection.AppSessionID, "Exception on HandleESBRequest with error message:" + ex.Message, true);
             }
         }
-        public static List<string> GetUserAppSessinIDsInDataBase(string appId)
+        public static List<string> GetUserAppSessionIDsInDataBase(string appId)
         {
             List<string> idList = new List<string>();
 
@@ -228,7 +228,7 @@ namespace ObviVo.Utilities
             return idList;
         }
 
-        public static Dictionary<string, string> GetAllUserAppSessinIDNameInDataBase(string appId)
+        public static Dictionary<string, string> GetAllUserAppSessionIDNameInDataBase(string appId)
         {
             Dictionary<string, string> idList = new Dictionary<string, string>();
 
@@ -447,7 +447,7 @@ namespace ObviVo.Utilities
             {
             }
         }
-        public static void AddUserToadapterInfoList(List<UserBoundInfo> userInfoList,List<AdapterInfo> adaptersInfoList)
+        public static void AddUserToAdapterInfoList(List<UserBoundInfo> userInfoList,List<AdapterInfo> adaptersInfoList)
         {
             foreach (AdapterInfo adpterInfo in adaptersInfoList)
             {
@@ -486,7 +486,7 @@ namespace ObviVo.Utilities
 
                 userBoundInfoList = ConnectionPool.GetAllUserStatus("GetAdminPageInfo", allUserSessions, con.AppSessionID);
 
-                AddUserToadapterInfoList(userBoundInfoList, adaptersInfoList);
+                AddUserToAdapterInfoList(userBoundInfoList, adaptersInfoList);
                 adminData.PrevAdminData.PreUserBoundInfoList = userBoundInfoList;
                 adminData.PrevAdminData.PreTotalAdapterInfo = totalAdapterInfo;
                 adminData.PrevAdminData.PreResourceStatusInfo = resourceStatusInfo;
@@ -526,7 +526,7 @@ namespace ObviVo.Utilities
 
                 userBoundInfoList = ConnectionPool.GetAllUserStatus("RefreshAdminPageInfo", allUserSessions, con.AppSessionID);
 
-                AddUserToadapterInfoList(userBoundInfoList, adaptersInfoList);
+                AddUserToAdapterInfoList(userBoundInfoList, adaptersInfoList);
 
                 if(userBoundInfoList.Count<1 ||
                     totalAdapterInfo ==null ||

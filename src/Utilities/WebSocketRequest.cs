@@ -16,9 +16,9 @@ namespace ObviVo.Utilities
 
         public string SessionID { get; set; }
 
-        public string LoopUpExchange { get; set; }
+        public string LookUpExchange { get; set; }
 
-        public string LoopUpRoute { get; set; }
+        public string LookUpRoute { get; set; }
 
         public string ServiceExchange { get; set; }
 
@@ -46,8 +46,8 @@ namespace ObviVo.Utilities
                                 RequestMessage = websocketCommand.Message,
                                 ChannelID = websocketCommand.ChannelID,
                                 SessionID = websocketCommand.AnySessionID,
-                                LoopUpExchange = websocketCommand.Exchange,
-                                LoopUpRoute = websocketCommand.Route,
+                                LookUpExchange = websocketCommand.Exchange,
+                                LookUpRoute = websocketCommand.Route,
                             };
                         case "UnregisterApp":
                             return new WebSocketRequest()
@@ -64,8 +64,8 @@ namespace ObviVo.Utilities
                             {
                                 RequestCommand = websocketCommand.Command,
                                 SessionID = websocketCommand.AnySessionID,
-                                LoopUpExchange = websocketCommand.Exchange,
-                                LoopUpRoute = websocketCommand.Route,
+                                LookUpExchange = websocketCommand.Exchange,
+                                LookUpRoute = websocketCommand.Route,
                             };
                         case "LoadFile":
                             return new WebSocketRequest()
@@ -73,8 +73,8 @@ namespace ObviVo.Utilities
                                 RequestCommand = websocketCommand.Command,
                                 RequestMessage = websocketCommand.Message,
                                 ChannelID = websocketCommand.ChannelID,
-                                LoopUpExchange = websocketCommand.Exchange,
-                                LoopUpRoute = websocketCommand.Route,
+                                LookUpExchange = websocketCommand.Exchange,
+                                LookUpRoute = websocketCommand.Route,
                             };
                         default:
                             return new WebSocketRequest()

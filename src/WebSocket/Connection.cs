@@ -251,7 +251,7 @@ namespace ObviVo.WebSocket
             }
         }
 
-        public void SentAllStoreMessage()
+        public void SendAllStoreMessage()
         {
             try
             {

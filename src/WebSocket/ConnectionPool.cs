@@ -32,7 +32,7 @@ namespace ObviVo.WebSocket
         /// another browser. IsReopen consumes each entry once, so a second check for the same key
         /// returns false.
         /// </summary>
-        public static ConcurrentDictionary<string, string> oldConnetionKeyOnBrowserReopen = new ConcurrentDictionary<string, string>();
+        public static ConcurrentDictionary<string, string> oldConnectionKeyOnBrowserReopen = new ConcurrentDictionary<string, string>();
 
         /// <summary>
         /// on timer to check the connection
@@ -196,7 +196,7 @@ namespace ObviVo.WebSocket
                             UserID = connInfo.UserID,
                             SessionGuid = connInfo.SessionGuid,
                             CoreLicenseNum = connInfo.CoreLicenseNum,
-                            SimlationLicenseNum = connInfo.SimlationLicenseNum,
+                            SimulationLicenseNum = connInfo.SimulationLicenseNum,
                             DateTime = connInfo.DateTime
                         };
 
@@ -338,7 +338,7 @@ namespace ObviVo.WebSocket
             if (!string.IsNullOrEmpty(oldkey))
             {
                 string tmpKey;
-                return oldConnetionKeyOnBrowserReopen.TryRemove(oldkey, out tmpKey);
+                return oldConnectionKeyOnBrowserReopen.TryRemove(oldkey, out tmpKey);
             }
 
             return false;
@@ -347,7 +347,7 @@ namespace ObviVo.WebSocket
         /// <summary>
         /// query to check online user
         /// </summary>
-        public static void ReFreshAdminPage()
+        public static void RefreshAdminPage()
         {
             try
             {
@@ -363,7 +363,7 @@ namespace ObviVo.WebSocket
             }
             catch (Exception ex)
             {
-                Logger.WriteString("WebSocketAppLog", "timer exception on loop the connections on ReFreshAdminPage on message:" + ex.Message, true);
+                Logger.WriteString("WebSocketAppLog", "timer exception on loop the connections on RefreshAdminPage on message:" + ex.Message, true);
             }
         }
 
@@ -540,7 +540,7 @@ namespace ObviVo.WebSocket
                 orginalHistory = Extention.Persistence.GetHistory();
                 if (orginalHistory != null && orginalHistory.Count > 0)
                 {
-                    sessionList = GetAllUserAppSessinIDNameInDataBase("WebSocketAppLog");
+                    sessionList = GetAllUserAppSessionIDNameInDataBase("WebSocketAppLog");
                     // An empty session list returns nothing, rather than marking all history as
                     // orphaned, so an empty or failed DB read never purges everything.
                     if (sessionList.Count < 1)
@@ -662,8 +662,8 @@ namespace ObviVo.WebSocket
             con.RequestCommand = request.RequestCommand;
             con.ChannelID = request.ChannelID;
             con.RequestMessage = request.RequestMessage;
-            con.LookUpExchange = request.LoopUpExchange;
-            con.LookUpRoute = request.LoopUpRoute;
+            con.LookUpExchange = request.LookUpExchange;
+            con.LookUpRoute = request.LookUpRoute;
             con.ServiceExchange = request.ServiceExchange;
             con.ServiceRoute = request.ServiceRoute;
             con.AppRegistryExchange = request.AppRegistryExchange;
@@ -711,7 +711,7 @@ namespace ObviVo.WebSocket
             {
                 if (!string.IsNullOrEmpty(conKey))
                 {
-                    oldConnetionKeyOnBrowserReopen.TryAdd(conKey, conKey);
+                    oldConnectionKeyOnBrowserReopen.TryAdd(conKey, conKey);
                 }
 
                 newConnection.ClientSession.SendResponse("User open other Browser using same account, please Close this browser");
@@ -724,7 +724,7 @@ namespace ObviVo.WebSocket
                 newConnection.ClientSession = updateInfo.Session;
                 if (newConnection.messageStore != null && newConnection.messageStore.Count > 0)
                 {
-                    newConnection.SentAllStoreMessage();
+                    newConnection.SendAllStoreMessage();
                 }
             }
 
@@ -734,8 +734,8 @@ namespace ObviVo.WebSocket
                 connection.RequestCommand = updateInfo.Request.RequestCommand;
                 connection.ChannelID = updateInfo.Request.ChannelID;
                 connection.RequestMessage = updateInfo.Request.RequestMessage;
-                connection.LookUpExchange = updateInfo.Request.LoopUpExchange;
-                connection.LookUpRoute = updateInfo.Request.LoopUpRoute;
+                connection.LookUpExchange = updateInfo.Request.LookUpExchange;
+                connection.LookUpRoute = updateInfo.Request.LookUpRoute;
                 connection.ServiceExchange = updateInfo.Request.ServiceExchange;
                 connection.ServiceRoute = updateInfo.Request.ServiceRoute;
                 connection.AppRegistryExchange = updateInfo.Request.AppRegistryExchange;
@@ -745,7 +745,7 @@ namespace ObviVo.WebSocket
                 connection.ResetIdleTime();          //reset Idle Time
                 connection.ClientSession = updateInfo.Session;     //set new session
                 connection.CoreLicenseNum = updateInfo.CoreLicenseNum;
-                connection.SimLicenseNum = updateInfo.SimlationLicenseNum;
+                connection.SimLicenseNum = updateInfo.SimulationLicenseNum;
                 connection.timeStamp = updateInfo.DateTime;
                 // RemoteEndPoint is read from the new socket, so the IP in the database follows
                 // the latest browser.
@@ -783,7 +783,7 @@ namespace ObviVo.WebSocket
             connection.AppSessionID = saveConnection.Request.SessionID;
             connection.UserID = saveConnection.UserID;
             connection.SessionID = saveConnection.SessionGuid;
-            connection.SimLicenseNum = saveConnection.SimlationLicenseNum;
+            connection.SimLicenseNum = saveConnection.SimulationLicenseNum;
             connection.CoreLicenseNum = saveConnection.CoreLicenseNum;
             connection.timeStamp = saveConnection.DateTime;
             connection.IPAddress = saveConnection.Session.RemoteEndPoint.Address.ToString();
@@ -791,8 +791,8 @@ namespace ObviVo.WebSocket
             connection.ClientSession = saveConnection.Session;
             connection.RequestCommand = saveConnection.Request.RequestCommand;
             connection.RequestMessage = saveConnection.Request.RequestMessage;
-            connection.LookUpExchange = saveConnection.Request.LoopUpExchange;
-            connection.LookUpRoute = saveConnection.Request.LoopUpRoute;
+            connection.LookUpExchange = saveConnection.Request.LookUpExchange;
+            connection.LookUpRoute = saveConnection.Request.LookUpRoute;
             connection.ServiceExchange = saveConnection.Request.ServiceExchange;
             connection.ServiceRoute = saveConnection.Request.ServiceRoute;
             connection.AppRegistryExchange = saveConnection.Request.AppRegistryExchange;
@@ -808,7 +808,7 @@ namespace ObviVo.WebSocket
             {
                 // The admin role is decided once, when the connection is created. Later requests
                 // reuse this flag.
-                connection.userInAdminGroup = Extention.WebSocketAuthorization.CheckUserINAdminRole(connection);
+                connection.userInAdminGroup = Extention.WebSocketAuthorization.CheckUserInAdminRole(connection);
 
                 // If the role check throws, the connection is never added. If only the IP update
                 // fails, the connection stays in the pool even though null is returned.
@@ -839,8 +839,8 @@ namespace ObviVo.WebSocket
             Connection mailConnection = new Connection();
             mailConnection.AppSessionID = request.SessionID;
             mailConnection.ClientSession = clientSession;
-            mailConnection.LookUpExchange = request.LoopUpExchange;
-            mailConnection.LookUpRoute = request.LoopUpRoute;
+            mailConnection.LookUpExchange = request.LookUpExchange;
+            mailConnection.LookUpRoute = request.LookUpRoute;
             mailConnection.RequestCommand = request.RequestCommand;
             mailConnection.SessionID = oldSessionID;
             mailConnection.UserID = userid;

@@ -58,7 +58,7 @@ namespace ObviVo.WebSocket
 
         public void OnAdminPageRefreshEvent(Object source, System.Timers.ElapsedEventArgs e)
         {
-            ConnectionPool.ReFreshAdminPage();
+            ConnectionPool.RefreshAdminPage();
         }
 
         //On websocket stop event
