@@ -121,24 +121,24 @@ namespace ObviVo.Admin
                     {
                         if (report.ServiceStatus != null && report.ServiceStatus.Length > 0 )
                         {                            
-                            foreach (ServiceStatus serviceStatu in report.ServiceStatus)
+                            foreach (ServiceStatus serviceStatus in report.ServiceStatus)
                             {
-                                if (null == serviceStatu.Sessions)
+                                if (null == serviceStatus.Sessions)
                                 {
                                     continue;
                                 }
-                                foreach (ServiceSession serviceSession in serviceStatu.Sessions)
+                                foreach (ServiceSession serviceSession in serviceStatus.Sessions)
                                 {
                                     // Only sessions with a non-empty first BindingID are recorded;
                                     // of one SessionKey's sessions, the last is kept.
                                     if (null != serviceSession && null != serviceSession.BindingID && serviceSession.BindingID.Length > 0 &&  string.IsNullOrEmpty(serviceSession.BindingID[0]) == false)
                                     {
-                                        AdminSessionInfo info1 = new AdminSessionInfo();
-                                        info1.ChannelID = serviceSession.ChannelID;
-                                        info1.SessionKey = serviceSession.SessionKey;
-                                        info1.BindingID = serviceSession.BindingID[0]; //only have one item;
-                                        adminSessionInfos[info1.SessionKey] = info1;
-                                        Logger.WriteString(appId, "Found bound info in ServiceSession with info detail---ChannelID:" + info1.ChannelID + " SessionKey:" + info1.SessionKey + " BindingID:" + info1.BindingID, false);
+                                        AdminSessionInfo sessionInfo = new AdminSessionInfo();
+                                        sessionInfo.ChannelID = serviceSession.ChannelID;
+                                        sessionInfo.SessionKey = serviceSession.SessionKey;
+                                        sessionInfo.BindingID = serviceSession.BindingID[0]; //only have one item;
+                                        adminSessionInfos[sessionInfo.SessionKey] = sessionInfo;
+                                        Logger.WriteString(appId, "Found bound info in ServiceSession with info detail---ChannelID:" + sessionInfo.ChannelID + " SessionKey:" + sessionInfo.SessionKey + " BindingID:" + sessionInfo.BindingID, false);
                                     }
                                 }
                             }
@@ -276,7 +276,7 @@ namespace ObviVo.Admin
         private void GetDiskInfoFromRabbitQueue(string appId, out string diskFreeSpace, out string status)
         {
             string diskFreeLimit = string.Empty;
-            string ResponseResult = string.Empty;
+            string responseResult = string.Empty;
             diskFreeSpace = "Unknown";
             status = LimitationStatus.Yellow.ToString();
 
@@ -324,7 +324,7 @@ namespace ObviVo.Admin
                     {
                         using (StreamReader sr = new StreamReader(responseStream))
                         {
-                            ResponseResult = sr.ReadToEnd();
+                            responseResult = sr.ReadToEnd();
                         }
                     }
                 }
@@ -334,7 +334,7 @@ namespace ObviVo.Admin
                 Logger.WriteString(appId, "Exception on GetDiskInfoFromRabbitQueue with error message:" + ex.Message, true);
             }
 
-            if (string.IsNullOrEmpty(ResponseResult) == false)
+            if (string.IsNullOrEmpty(responseResult) == false)
             {
                 // This is plain text search, not JSON parsing. It takes the first
                 // "disk_free_limit" value up to the next comma, then searches for the quoted key
@@ -343,7 +343,7 @@ namespace ObviVo.Admin
                 try
                 {
                     //retrieve diskFreeLimit
-                    string tempstring = ResponseResult.Substring(ResponseResult.IndexOf("disk_free_limit"));
+                    string tempstring = responseResult.Substring(responseResult.IndexOf("disk_free_limit"));
                     tempstring = tempstring.Substring(tempstring.IndexOf(":"));
                     diskFreeLimit = tempstring.Substring(1, tempstring.IndexOf(",") - 1);
                     Logger.WriteString(appId, "diskFreeLimit =" + diskFreeLimit, false);
@@ -356,14 +356,14 @@ namespace ObviVo.Admin
                 }
                 catch
                 {
-                    ResponseResult = string.Empty;
+                    responseResult = string.Empty;
                 }
 
             }
 
             // The fallback runs when the response is empty, unparseable, or either number is not
             // an integer.
-            if (string.IsNullOrEmpty(ResponseResult) || !long.TryParse(diskFreeLimit, out long diskFreeLimitLong) || !long.TryParse(diskFreeSpace, out long diskFreeSpaceLong))
+            if (string.IsNullOrEmpty(responseResult) || !long.TryParse(diskFreeLimit, out long diskFreeLimitLong) || !long.TryParse(diskFreeSpace, out long diskFreeSpaceLong))
             {
                 //something wrong or get nothing from rabbitMQ api.
                 Logger.WriteString(appId, "fail to get diskFreeLimit and diskFreeSpace value from rabbitmq api",true);
@@ -409,20 +409,20 @@ namespace ObviVo.Admin
             try
             {
                 string configpath;
-                string path;
-                string configaa;
+                string configText;
+                string afterLimitKey;
                 string limitstr;
                 string aspenONEpath = GetAspenONEPath(id);
                 configpath = Path.Combine(aspenONEpath, @"rabbitmq.config");
 
                 using (StreamReader reader = new StreamReader(configpath))
-                    path = reader.ReadToEnd();
-                if (!string.IsNullOrEmpty(path))
+                    configText = reader.ReadToEnd();
+                if (!string.IsNullOrEmpty(configText))
                 {
                     // The offset 16 is the length of "disk_free_limit,". If that key is missing,
                     // IndexOf returns -1 and the substring starts at 15.
-                    configaa = path.Substring(path.IndexOf("disk_free_limit,") + 16); 
-                    limitstr = configaa.Substring(0, configaa.IndexOf("}"));
+                    afterLimitKey = configText.Substring(configText.IndexOf("disk_free_limit,") + 16); 
+                    limitstr = afterLimitKey.Substring(0, afterLimitKey.IndexOf("}"));
                     Logger.WriteString(id, "Disk free Limit string from configure:" + limitstr, false);
 
                     if (!long.TryParse(limitstr, out  disklimit))

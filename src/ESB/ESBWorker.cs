@@ -76,7 +76,7 @@ namespace ObviVo.ESB
             string sessionID, bindID;
             string appSessionID = string.Empty;
             byte[] body = ea.Body;
-            bool IsLoadFile = false;
+            bool isLoadFile = false;
             IESBEventProperties properties = ea.BasicProperties;
 
             // A missing correlation ID becomes an empty string, so ParseCorrelationID always gets
@@ -108,13 +108,13 @@ namespace ObviVo.ESB
                     appSessionID = ConnectionPool.connections[sessionID].AppSessionID;
                     // For LoadFile sessions only the correlation ID and type are logged, keeping
                     // the message body out of the session log.
-                    IsLoadFile = ConnectionPool.connections[sessionID].RequestCommand == "LoadFile";
+                    isLoadFile = ConnectionPool.connections[sessionID].RequestCommand == "LoadFile";
                 }
                 // Messages with no known session are still queued; they are just not written to a
                 // session log.
                 if(!string.IsNullOrEmpty(appSessionID))
                 {
-                    if (IsLoadFile)
+                    if (isLoadFile)
                     {
                         Logger.WriteString(appSessionID, "Date received from ESB ----CorrelationID:"+correlationID+" and type:"+ messageType.ToString(), false);
                     }

@@ -73,9 +73,9 @@ namespace ObviVo.Utilities
                 adminWorker = new AdminWorker(serverStatus, statusIdentifier);
                 adminWorker.startup(statusIdentifier);
 
-                TimerCallback tm_heartbeatInvoke = new TimerCallback(HeartbeatMethod);
-                TimeSpan heartbeatInvoke = new TimeSpan(serverStatus.HeartbeatHours, serverStatus.HeartbeatMinutes, serverStatus.HeartbeatSeconds);
-                statusTimer = new Timer(tm_heartbeatInvoke, adminWorker, heartbeatInvoke, heartbeatInvoke);
+                TimerCallback heartbeatCallback = new TimerCallback(HeartbeatMethod);
+                TimeSpan heartbeatInterval = new TimeSpan(serverStatus.HeartbeatHours, serverStatus.HeartbeatMinutes, serverStatus.HeartbeatSeconds);
+                statusTimer = new Timer(heartbeatCallback, adminWorker, heartbeatInterval, heartbeatInterval);
                 HeartbeatMethod(adminWorker);
             }
             catch (System.Exception ex)
@@ -88,10 +88,10 @@ namespace ObviVo.Utilities
         {
             try
             {
-                AdminWorker wkr = (AdminWorker)state;
+                AdminWorker worker = (AdminWorker)state;
 
-                string statusMessage = wkr.ServerStatus.createAdminStatusMessage();
-                wkr.sendStatusToAgent(statusMessage);
+                string statusMessage = worker.ServerStatus.createAdminStatusMessage();
+                worker.sendStatusToAgent(statusMessage);
             }
             catch
             {
@@ -211,7 +211,7 @@ namespace ObviVo.Utilities
             List<string> idList = new List<string>();
 
             string user;
-            string AppSessionId;
+            string sessionId;
             List<Session> sessions = Extention.Persistence.GetAllUser(appId);
             if (sessions == null || sessions.Count <= 0)
             {
@@ -221,9 +221,9 @@ namespace ObviVo.Utilities
             foreach (var session in sessions)
             {
                 user = session.UserName;
-                AppSessionId = session.ID.ToString();
+                sessionId = session.ID.ToString();
 
-                idList.Add(Extention.EncryptData(AppSessionId, user));
+                idList.Add(Extention.EncryptData(sessionId, user));
             }
             return idList;
         }
@@ -233,7 +233,7 @@ namespace ObviVo.Utilities
             Dictionary<string, string> idList = new Dictionary<string, string>();
 
             string user;
-            string AppSessionId;
+            string sessionId;
             List<Session> sessions = Extention.Persistence.GetAllUser(appId);
             if (sessions == null || sessions.Count <= 0)
             {
@@ -243,9 +243,9 @@ namespace ObviVo.Utilities
             foreach (var session in sessions)
             {
                 user = session.UserName;
-                AppSessionId = session.ID.ToString();
+                sessionId = session.ID.ToString();
 
-                idList.Add(Extention.EncryptData(AppSessionId, user),user);
+                idList.Add(Extention.EncryptData(sessionId, user),user);
             }
             return idList;
         }
@@ -449,15 +449,15 @@ namespace ObviVo.Utilities
         }
         public static void AddUserToAdapterInfoList(List<UserBoundInfo> userInfoList,List<AdapterInfo> adaptersInfoList)
         {
-            foreach (AdapterInfo adpterInfo in adaptersInfoList)
+            foreach (AdapterInfo adapterInfo in adaptersInfoList)
             {
-                foreach (UserBoundInfo userboundinfo in userInfoList)
+                foreach (UserBoundInfo userBoundInfo in userInfoList)
                 {
-                    if (!string.IsNullOrEmpty(adpterInfo.bindingId) && !string.IsNullOrEmpty(userboundinfo.BoundId))
+                    if (!string.IsNullOrEmpty(adapterInfo.bindingId) && !string.IsNullOrEmpty(userBoundInfo.BoundId))
                     {
-                        if (adpterInfo.bindingId == userboundinfo.BoundId)
+                        if (adapterInfo.bindingId == userBoundInfo.BoundId)
                         {
-                            adpterInfo.userName = userboundinfo.UserName;
+                            adapterInfo.userName = userBoundInfo.UserName;
                         }
                     }
                 }
@@ -577,26 +577,26 @@ namespace ObviVo.Utilities
                   DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ") ----- Session close on "
                 + " reason" + reason.ToString() + " \n", false);
         }
-        public static void LogoutUserOnUnknownDisconnected(RequestType type, Connection clientSession)
+        public static void LogoutUserOnUnknownDisconnected(RequestType type, Connection connection)
         {
             try
             {
-                Logger.WriteString(clientSession.AppSessionID, "Logout on unknown connection disconnected.", false);
+                Logger.WriteString(connection.AppSessionID, "Logout on unknown connection disconnected.", false);
 
-                RemoveAllLargeMessage(clientSession.ClientSession.IdentityKey);
+                RemoveAllLargeMessage(connection.ClientSession.IdentityKey);
 
-                clientSession.IsAppSessionEnd = true;
-                clientSession.isClearResource = true;
-                NotifyClientSessionEnd(type, clientSession);
+                connection.IsAppSessionEnd = true;
+                connection.isClearResource = true;
+                NotifyClientSessionEnd(type, connection);
 
-                Extention.License.CheckInUserLicense(clientSession);
-                Extention.Persistence.DeleteUserFromDB(clientSession);
+                Extention.License.CheckInUserLicense(connection);
+                Extention.Persistence.DeleteUserFromDB(connection);
 
-                ConnectionPool.RemoveConnection(clientSession);
+                ConnectionPool.RemoveConnection(connection);
             }
             catch (Exception ex)
             {
-                Logger.WriteString(clientSession.AppSessionID, clientSession.ClientSession.IdentityKey + "(" +
+                Logger.WriteString(connection.AppSessionID, connection.ClientSession.IdentityKey + "(" +
                   DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ") ----- "
                 + "exception on conncetion disconnected logout with error message:" + ex.Message + " \n", true);
             }
@@ -669,9 +669,9 @@ namespace ObviVo.Utilities
             ParseCorrelationID(item.CorrelationID, out connectionID,out channelID);
             try
             {
-                AspenMessage aspenMessgae = GetAspenMessage(item.Message);
+                AspenMessage aspenMessage = GetAspenMessage(item.Message);
 
-                WebsocketMessage wsMessage = (WebsocketMessage)(object)aspenMessgae;
+                WebsocketMessage wsMessage = (WebsocketMessage)(object)aspenMessage;
 
                 message = (string)wsMessage.JsonMessage;
             }
@@ -703,14 +703,14 @@ namespace ObviVo.Utilities
                 appSessionID = clientCon.AppSessionID;
                 userName = clientCon.UserID;
             }
-            string combindID = appSessionID + ":" + channelID;
+            string combinedID = appSessionID + ":" + channelID;
 
             if (type =="Bind" && status=="Successful") 
             {
                 if (!string.IsNullOrEmpty(appSessionID))
                 {
                     ResourceHistory history = new ResourceHistory();
-                    history.CombinedID = combindID;
+                    history.CombinedID = combinedID;
                     history.SessionID = appSessionID;
                     history.ConnectionKey = connectionID;
                     history.ChannelID = channelID;
@@ -728,7 +728,7 @@ namespace ObviVo.Utilities
             {
                 if (!string.IsNullOrEmpty(appSessionID))
                 {
-                    Extention.Persistence.RemoveHistoryRecord(combindID);
+                    Extention.Persistence.RemoveHistoryRecord(combinedID);
                 }
                 else
                 {
@@ -747,9 +747,9 @@ namespace ObviVo.Utilities
             ParseCorrelationID(item.CorrelationID, out connectionID, out channelID);
             try
             {
-                AspenMessage aspenMessgae = GetAspenMessage(item.Message);
+                AspenMessage aspenMessage = GetAspenMessage(item.Message);
 
-                GetSharedDataResultsMessage sharedFileDataMessage = (GetSharedDataResultsMessage)(object)aspenMessgae;
+                GetSharedDataResultsMessage sharedFileDataMessage = (GetSharedDataResultsMessage)(object)aspenMessage;
                 if(sharedFileDataMessage.GetSharedDataStatusIndicator==GetSharedDataStatusIndicator.Successful)
                 {
                      result = Convert.ToBase64String((sharedFileDataMessage.FileContent));
@@ -774,51 +774,51 @@ namespace ObviVo.Utilities
             }
         }
 
-        public static void LogoutUser(string command, RequestType type, Connection clientSession)
+        public static void LogoutUser(string command, RequestType type, Connection connection)
         {
             try
             {
                
-                Logger.WriteString(clientSession.AppSessionID, "client logout with type:" + type, false);
+                Logger.WriteString(connection.AppSessionID, "client logout with type:" + type, false);
 
-                RemoveAllLargeMessage(clientSession.ClientSession.IdentityKey);
+                RemoveAllLargeMessage(connection.ClientSession.IdentityKey);
 
-                clientSession.IsAppSessionEnd = true;
-                clientSession.isClearResource = true;
+                connection.IsAppSessionEnd = true;
+                connection.isClearResource = true;
 
-                NotifyClientSessionEnd(type, clientSession);
+                NotifyClientSessionEnd(type, connection);
                 
-                Extention.License.CheckInUserLicense(clientSession);
-                Extention.Persistence.DeleteUserFromDB(clientSession);
+                Extention.License.CheckInUserLicense(connection);
+                Extention.Persistence.DeleteUserFromDB(connection);
 
-                RemoveClient(command, clientSession);
+                RemoveClient(command, connection);
 
-                clientSession.ClientSession.Close();
+                connection.ClientSession.Close();
             }
             catch (Exception ex)
             {
-                Logger.WriteString(clientSession.AppSessionID, clientSession.ClientSession.IdentityKey + "(" +
+                Logger.WriteString(connection.AppSessionID, connection.ClientSession.IdentityKey + "(" +
                   DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ") ----- "
                 + "exception on logout with error message:" + ex.ToString() + " \n", true);
             }
         }
-        public static void EndSessionOnIdleTimeout(Connection clientSession, string message)
+        public static void EndSessionOnIdleTimeout(Connection connection, string message)
         {
-            if (clientSession == null || clientSession.ClientSession == null)
+            if (connection == null || connection.ClientSession == null)
             {
                 Logger.WriteString("WebSocketAppLog", "clientConnection or ClientSession is null in EndSessionOnIdleTimeout on " + message, true);
                 return;
             }
-            clientSession.SendResponseToClient(new ResponseMessage()
+            connection.SendResponseToClient(new ResponseMessage()
             {
                 Command = message,
                 Type = message,
                 Message = message,
                 ChannelID = ""
             });
-            Logger.WriteString(clientSession.AppSessionID, message + ", this user will be remove from web socket on time:("
+            Logger.WriteString(connection.AppSessionID, message + ", this user will be remove from web socket on time:("
                         + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ")", false);
-            LogoutUser(message, RequestType.CLIENT_TIMEOUT, clientSession);
+            LogoutUser(message, RequestType.CLIENT_TIMEOUT, connection);
         }
 
         public static void HandleMemberShipRequest(Connection con)
@@ -829,20 +829,20 @@ namespace ObviVo.Utilities
             ConnectionPool.RemoveMailConnection(con);
         }
 
-        private static void RemoveClient(string command, Connection session)
+        private static void RemoveClient(string command, Connection connection)
         {
-            ConnectionPool.RemoveConnection(session);
-            if (session != null && !String.IsNullOrEmpty(session.UserID))
+            ConnectionPool.RemoveConnection(connection);
+            if (connection != null && !String.IsNullOrEmpty(connection.UserID))
             {
-                session.SendResponseToClient(new ResponseMessage()
+                connection.SendResponseToClient(new ResponseMessage()
                 {
                     Command = command,
                     Type = "Message",
                     Message = "Client connection will been terminated",
-                    ChannelID = session.ChannelID
+                    ChannelID = connection.ChannelID
 
                 });
-                Logger.WriteString(session.AppSessionID, "Client with AppSesionid:" + session.UserID + " has been removed from web socket", false);
+                Logger.WriteString(connection.AppSessionID, "Client with AppSesionid:" + connection.UserID + " has been removed from web socket", false);
                 
             }
         }
@@ -918,7 +918,7 @@ namespace ObviVo.Utilities
             string ADDomainName;
             string userDisplayName;
             string userEmail;
-            bool ccflg = true;
+            bool ccUser = true;
             
             try
             {
@@ -937,8 +937,8 @@ namespace ObviVo.Utilities
                 {
                     foreach (var user in adminList)
                     {
-                        SendEmail(con, serverName, userDisplayName, userEmail, user, ccflg);
-                        ccflg = false;
+                        SendEmail(con, serverName, userDisplayName, userEmail, user, ccUser);
+                        ccUser = false;
                     }
                 }              
             }
@@ -983,7 +983,7 @@ namespace ObviVo.Utilities
             return serverName;
         }
 
-        private static void SendEmail(Connection con,string serverName,string userDisplayName,string UserEmail,User admin,bool ccflg)
+        private static void SendEmail(Connection con,string serverName,string userDisplayName,string userEmail,User admin,bool ccUser)
         {
             byte[] imageBlob;
             
@@ -1021,9 +1021,9 @@ namespace ObviVo.Utilities
                 eMail.To = admin.Email;
                 Logger.WriteString(con.AppSessionID, "request email has been sent to individaul"+ admin.DisplayName +" with email address:"+ admin.Email, false);
             }
-            if (ccflg==true)
+            if (ccUser==true)
             {
-                eMail.CC = UserEmail;
+                eMail.CC = userEmail;
             }
             else
             {

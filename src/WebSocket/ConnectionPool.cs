@@ -96,15 +96,15 @@ namespace ObviVo.WebSocket
         {
             // Each persisted user is a session row. A row with no live socket carrying its
             // SessionID is treated as abandoned: its licence is checked in and the row is deleted.
-            var namelist = Extention.Persistence.GetAllUser("WebSocketAppLog");
-            foreach (var user in namelist)
+            var sessions = Extention.Persistence.GetAllUser("WebSocketAppLog");
+            foreach (var session in sessions)
             {
                 // The licence check-in runs before the row is deleted, so the licence is released
                 // while the session record still exists.
-                if (!CheckSessionExistInWebsocket(user.ID))
+                if (!CheckSessionExistInWebsocket(session.ID))
                 {
-                    Extention.License.CheckInUserLicenseBySession(user);
-                    Extention.Persistence.DeleteUserFromDBBySession(user);
+                    Extention.License.CheckInUserLicenseBySession(session);
+                    Extention.Persistence.DeleteUserFromDBBySession(session);
                 }
             }
         }
@@ -170,10 +170,10 @@ namespace ObviVo.WebSocket
 
             // A known socket key means this is a follow-up request on an established connection,
             // so no licence or session validation is repeated.
-            Connection connect = GetClientConnectionByConnectionKey(session.IdentityKey);
-            if (connect != null)
+            Connection connection = GetClientConnectionByConnectionKey(session.IdentityKey);
+            if (connection != null)
             {
-                return UpdateExistConnection(connect, request);
+                return UpdateExistConnection(connection, request);
             }
             else
             {
@@ -186,8 +186,8 @@ namespace ObviVo.WebSocket
                     ConnectionInfo connInfo = new ConnectionInfo();
                     // connInfo is filled in by the validation call. Its values are copied into the
                     // new ConnectionInfo only when validation succeeds.
-                    bool bCheck = Extention.License.CheckAppSessionValid(request.SessionID, connInfo);
-                    if (bCheck)
+                    bool isValid = Extention.License.CheckAppSessionValid(request.SessionID, connInfo);
+                    if (isValid)
                     {
                         ConnectionInfo info = new ConnectionInfo
                         {
@@ -237,10 +237,10 @@ namespace ObviVo.WebSocket
         public static string GetAppSessionIDByKey(string key)
         {
             // An unknown key yields an empty string, never null.
-            Connection connect = GetClientConnectionByConnectionKey(key);
-            if (connect != null)
+            Connection connection = GetClientConnectionByConnectionKey(key);
+            if (connection != null)
             {
-                return connect.AppSessionID;
+                return connection.AppSessionID;
             }
             return string.Empty;
         }
@@ -371,12 +371,12 @@ namespace ObviVo.WebSocket
         {
             try
             {
-                Connection _client;
+                Connection client;
                 // TryGetValue throws on a null key. The catch then makes the method return null.
-                bool result = connections.TryGetValue(key, out _client);
+                bool result = connections.TryGetValue(key, out client);
                 if (result)
                 {
-                    return _client;
+                    return client;
                 }
             }
             catch
@@ -391,11 +391,11 @@ namespace ObviVo.WebSocket
         {
             try
             {
-                Connection _client;
-                bool result = connectionsOnMail.TryGetValue(key, out _client);
+                Connection client;
+                bool result = connectionsOnMail.TryGetValue(key, out client);
                 if (result)
                 {
-                    return _client;
+                    return client;
                 }
             }
             catch
@@ -528,7 +528,7 @@ namespace ObviVo.WebSocket
         /// <returns></returns>
         public static List<Entities.ResourceHistory> FindRemoveResources()
         {
-            List<Entities.ResourceHistory> orginalHistory;
+            List<Entities.ResourceHistory> originalHistory;
             List<Entities.ResourceHistory> toRemoveHistory = new List<Entities.ResourceHistory>();
             // sessionList maps app session IDs known in the database. History entries whose
             // session is absent from it are reported for removal.
@@ -537,8 +537,8 @@ namespace ObviVo.WebSocket
 
             try
             {
-                orginalHistory = Extention.Persistence.GetHistory();
-                if (orginalHistory != null && orginalHistory.Count > 0)
+                originalHistory = Extention.Persistence.GetHistory();
+                if (originalHistory != null && originalHistory.Count > 0)
                 {
                     sessionList = GetAllUserAppSessionIDNameInDataBase("WebSocketAppLog");
                     // An empty session list returns nothing, rather than marking all history as
@@ -548,7 +548,7 @@ namespace ObviVo.WebSocket
                         return toRemoveHistory;
                     }
                     string connectionkey;
-                    foreach (var history in orginalHistory)
+                    foreach (var history in originalHistory)
                     {
                         // History entries without a SessionID are never removed.
                         if (!string.IsNullOrEmpty(history.SessionID))

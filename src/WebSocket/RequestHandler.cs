@@ -70,13 +70,13 @@ namespace ObviVo.WebSocket
 
                 // A null result means the request was rejected or the channel was closed. Any
                 // response has already been sent, so there is nothing more to do here.
-                Connection connect = ConnectionPool.GetOrAddConnectionOnRequest(session, request);
+                Connection connection = ConnectionPool.GetOrAddConnectionOnRequest(session, request);
 
-                if (connect != null)
+                if (connection != null)
                 {
-                    Logger.WriteString(connect.AppSessionID, $"Request from Client({System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}) ----- {data} \n", false);
+                    Logger.WriteString(connection.AppSessionID, $"Request from Client({System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")}) ----- {data} \n", false);
                     logger.Debug("handle request for client" + session.IdentityKey);
-                    connect.ProcessRequest();
+                    connection.ProcessRequest();
                 }
             }
             catch (Exception ex)
