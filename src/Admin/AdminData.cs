@@ -59,7 +59,7 @@ namespace ObviVo.Admin
 
                 // Credentials go into the settings only when a username is configured; otherwise
                 // the client connects without USERNAME, PASSWORD or PASSWORD_ENCODING.
-                if (!string.IsNullOrWhiteSpace(ESBUsername) && !string.IsNullOrWhiteSpace(ESBUsername))
+                if (!string.IsNullOrWhiteSpace(ESBUsername))
                 {
                     settings.Add("USERNAME", ESBUsername);
                     settings.Add("PASSWORD", ESBPassword);

@@ -45,7 +45,7 @@ namespace ObviVo.ESB
             esbInfo.Add("QUEUE", queue);
             // Credentials are passed only when a username is set; otherwise the handler gets
             // address, port, exchange and queue alone.
-            if (!string.IsNullOrWhiteSpace(username) && !string.IsNullOrWhiteSpace(username))
+            if (!string.IsNullOrWhiteSpace(username))
             {
                 esbInfo.Add("USERNAME", username);
                 esbInfo.Add("PASSWORD", password);

@@ -191,8 +191,8 @@ namespace ObviVo.Utilities
                     }
                     else
                     {
-                        Logger.WriteString(clientConnection.AppSessionID, "HandleESBRequest----RequesType:" + type + " Exchange:" + exchange + " Route:" + route + " Message:" + message.ToString(), false);
-                        logger.Debug(clientConnection.AppSessionID + " HandleESBRequest----RequesType:" + type + " Exchange:" + exchange + " Route:" + route + " Message:" + message.ToString());
+                        Logger.WriteString(clientConnection.AppSessionID, "HandleESBRequest----RequesType:" + type + " Exchange:" + exchange + " Route:" + route + " Message:" + message, false);
+                        logger.Debug(clientConnection.AppSessionID + " HandleESBRequest----RequesType:" + type + " Exchange:" + exchange + " Route:" + route + " Message:" + message);
                     }
                 }
                
@@ -575,7 +575,7 @@ namespace ObviVo.Utilities
             }
             Logger.WriteString(ConnectionPool.GetAppSessionIDByKey(session.IdentityKey), session.IdentityKey + "(" +
                   DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + ") ----- Session close on "
-                + " reason" + reason.ToString() + " \n", false);
+                + " reason" + reason + " \n", false);
         }
         public static void LogoutUserOnUnknownDisconnected(RequestType type, Connection connection)
         {
@@ -671,9 +671,9 @@ namespace ObviVo.Utilities
             {
                 AspenMessage aspenMessage = GetAspenMessage(item.Message);
 
-                WebsocketMessage wsMessage = (WebsocketMessage)(object)aspenMessage;
+                WebsocketMessage wsMessage = (WebsocketMessage)aspenMessage;
 
-                message = (string)wsMessage.JsonMessage;
+                message = wsMessage.JsonMessage;
             }
             catch(Exception ex)
             {
@@ -749,10 +749,10 @@ namespace ObviVo.Utilities
             {
                 AspenMessage aspenMessage = GetAspenMessage(item.Message);
 
-                GetSharedDataResultsMessage sharedFileDataMessage = (GetSharedDataResultsMessage)(object)aspenMessage;
+                GetSharedDataResultsMessage sharedFileDataMessage = (GetSharedDataResultsMessage)aspenMessage;
                 if(sharedFileDataMessage.GetSharedDataStatusIndicator==GetSharedDataStatusIndicator.Successful)
                 {
-                     result = Convert.ToBase64String((sharedFileDataMessage.FileContent));
+                     result = Convert.ToBase64String(sharedFileDataMessage.FileContent);
                 }
             }
             catch (Exception ex)

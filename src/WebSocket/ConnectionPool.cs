@@ -572,7 +572,7 @@ namespace ObviVo.WebSocket
                     }
                     if (removeSessionKeyList.Count > 0)
                     {
-                        Connection removeConnection = new Connection();
+                        Connection removeConnection;
                         foreach (string key in removeSessionKeyList)
                         {
                             // Connections are removed only after the scan over history finishes.
@@ -690,7 +690,7 @@ namespace ObviVo.WebSocket
         static Connection ChangeConnection(ConnectionInfo updateInfo)
         {
             Connection connection = new Connection();
-            Connection newConnection = new Connection();
+            Connection newConnection;
 
             // Pending multi-part message fragments for the incoming socket are discarded before
             // its connection is rebuilt.
@@ -715,7 +715,7 @@ namespace ObviVo.WebSocket
                 }
 
                 newConnection.ClientSession.SendResponse("User open other Browser using same account, please Close this browser");
-                newConnection.ClientSession.SendResponse("SERVER_CLOSE_BROWSER");
+                newConnection.ClientSession.SendResponse(Constants.SERVER_CLOSE_BROWSER);
                 ObviVo.Utilities.Utility.NotifyClientSessionEnd(RequestType.BROWSER_CLOSED, newConnection);
                 Logger.WriteString(updateInfo.Request.SessionID, $"Client Login message({System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")})------ User open other Browser using same account", false);
                 newConnection.ClientSession.Close();

@@ -103,7 +103,7 @@ namespace ObviVo.WebSocket
                 // The shutdown notice is sent even after the logout branch ran.
                 if (reason == CloseReason.ServerShutdown)
                 {
-                    session.SendResponse("SERVER_CLOSE_BROWSER");
+                    session.SendResponse(Constants.SERVER_CLOSE_BROWSER);
                 }
             }
             catch (Exception ex)
