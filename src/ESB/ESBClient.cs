@@ -36,7 +36,7 @@ namespace ObviVo.ESB
         /// A failure, such as a null mailMessage for MAIL, is logged against the session; it is not
         /// thrown, so a logout that sends a session end still checks licences in and deletes the row.
         /// </summary>
-        public void AddRequest(string ClientSessionID, RequestType type, string connectionkey, 
+        public void AddRequest(string appSessionID, RequestType type, string connectionkey, 
             string channelID, string exchange, string route, string xmlMessage, string userName, MailMessage mailMessage = null, string origin ="")
         {
             string content = null;
@@ -68,7 +68,7 @@ namespace ObviVo.ESB
                             null);
                         break;
                     case RequestType.ESB:
-                        message = worker.messageUtility.createWebsocketMessage(channelID, ClientSessionID, xmlMessage, userName);
+                        message = worker.messageUtility.createWebsocketMessage(channelID, appSessionID, xmlMessage, userName);
                         if (origin != null && origin !="")
                         {
                             // Cuts the origin at its first colon after position 0; "host:8080"
@@ -94,35 +94,35 @@ namespace ObviVo.ESB
                         //fileID stored in xmlMessage variable.
                         message = worker.messageUtility.createGetSharedDataMessage(
                             xmlMessage,            //fileID
-                            ClientSessionID,       //appSessionID
+                            appSessionID,
                             userName);
 
                         break;
                     case RequestType.LOG_OUT:
                         message = worker.messageUtility.createUserSessionTerminatedMessage(
                             channelID,
-                            ClientSessionID,
+                            appSessionID,
                             TerminationType.logout);
 
                         break;
                     case RequestType.BROWSER_CLOSED:
                         message = worker.messageUtility.createUserSessionTerminatedMessage(
                             channelID,
-                            ClientSessionID,
+                            appSessionID,
                             TerminationType.browserClosed);
 
                         break;
                     case RequestType.BROWSER_DISCONNECTED:
                         message = worker.messageUtility.createUserSessionTerminatedMessage(
                             channelID,
-                            ClientSessionID,
+                            appSessionID,
                             TerminationType.browserDisconnected);
 
                         break;
                     case RequestType.CLIENT_TIMEOUT:
                         message = worker.messageUtility.createUserSessionTerminatedMessage(
                             channelID,
-                            ClientSessionID,
+                            appSessionID,
                             TerminationType.clientTimeout);
 
                         break;
@@ -130,7 +130,7 @@ namespace ObviVo.ESB
                     case RequestType.SERVER_SHUTDOWN:
                         message = worker.messageUtility.createUserSessionTerminatedMessage(
                             channelID,
-                            ClientSessionID,
+                            appSessionID,
                             TerminationType.serverShutdown);
 
                         break;
@@ -138,7 +138,7 @@ namespace ObviVo.ESB
                     case RequestType.ADAPTER_NO_USER:
                         message = worker.messageUtility.createUserSessionTerminatedMessage(
                             channelID,
-                            ClientSessionID,
+                            appSessionID,
                             TerminationType.adapterNoUser);
 
                         break;
@@ -150,14 +150,14 @@ namespace ObviVo.ESB
                 if (message != null)
                 {
                     content = worker.messageUtility.encode(message);
-                    item = new RequestItem(ClientSessionID, content, exchange,route,
+                    item = new RequestItem(appSessionID, content, exchange,route,
                         traceid, null);
                     worker.requestWorker.addWork(item);
                 }
             }
             catch (Exception ex)
             {
-                Logger.WriteString(ClientSessionID, "Exception on AddRequest with type:" + type + " and error message:" + ex.Message, true);
+                Logger.WriteString(appSessionID, "Exception on AddRequest with type:" + type + " and error message:" + ex.Message, true);
             }
         } 
 

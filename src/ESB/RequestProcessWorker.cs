@@ -14,7 +14,7 @@ namespace ObviVo.ESB
     /// </summary>
     public class RequestProcessWorker : IDisposable
     {
-        private IMessagePublisher request;
+        private IMessagePublisher publisher;
         private bool workerRunning;
         private bool readyForWork;
         private Thread workerThread;
@@ -25,10 +25,10 @@ namespace ObviVo.ESB
 
         private static readonly ILog logger = LogManager.GetLogger(typeof(RequestProcessWorker));
 
-        public RequestProcessWorker(IMessagePublisher request)
+        public RequestProcessWorker(IMessagePublisher publisher)
         {
             logger.Debug("Creating a RequestProcessWorker worker.");
-            this.request = request;
+            this.publisher = publisher;
             this.workerRunning = false;
             this.readyForWork = false;
             this.workerThread = null;
@@ -117,7 +117,7 @@ namespace ObviVo.ESB
         {
             try
             { 
-                request.publishMessage(item.Message, item.Exchange, item.Route, item.ReplyTo, item.CorrelationID, null);
+                publisher.publishMessage(item.Message, item.Exchange, item.Route, item.ReplyTo, item.CorrelationID, null);
             }
             catch(Exception ex)
             {

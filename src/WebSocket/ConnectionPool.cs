@@ -19,11 +19,11 @@ namespace ObviVo.WebSocket
     public static class ConnectionPool
     {
         /// <summary>
-        /// Connections list, the key is the cilent secion ID(guid), the value is the connection of client
+        /// Connections list, the key is the client session ID (its IdentityKey), the value is the connection of client
         /// </summary>
         public static ConcurrentDictionary<string, Connection> connections = new ConcurrentDictionary<string, Connection>();
         /// <summary>
-        /// Connections list for mail requests, the key is the cilent secion ID(guid), the value is the connection of client
+        /// Connections list for mail requests, the key is the client session ID (its IdentityKey), the value is the connection of client
         /// </summary>
         public static ConcurrentDictionary<string, Connection> connectionsOnMail = new ConcurrentDictionary<string, Connection>();
 
